@@ -116,8 +116,8 @@ namespace QualtricsListener
                 }
 
                 // A timestamp in the file name gives each start its own file, e.g.
-                // QIntegrate_20240115_093000.log; the backslash separator assumes a Windows path.
-                loglocation = logfolder + "\\QIntegrate_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".log";
+                // QIntegrate_20240115_093000.log, joined with the system's own path separator.
+                loglocation = System.IO.Path.Combine(logfolder, "QIntegrate_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".log");
                 Log.Logger = new LoggerConfiguration()
                     .ReadFrom.Configuration(config)
                     .Enrich.FromLogContext()

@@ -1,0 +1,146 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Serilog;
+using Serilog.Core;
+using Serilog.Events;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace QualtricsListener.Tests
+{
+    /// <summary>
+    /// The service as Program.CreateHostBuilder joins it, with settings laid over appsettings.json.
+    /// </summary>
+    public class Service : WebApplicationFactory<Startup>
+    {
+        private readonly Dictionary<string, string?> _settings;
+
+        public Service(params (string Key, string? Value)[] settings)
+        {
+            _settings = settings.ToDictionary(s => s.Key, s => s.Value);
+        }
+
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            builder.ConfigureAppConfiguration((context, config) => config.AddInMemoryCollection(_settings));
+            builder.ConfigureServices(s => s.AddSingleton<IStartupFilter, LoopbackClient>());
+        }
+
+        /// <summary>
+        /// Gives each request the loopback client address that Kestrel would give it; the test
+        /// server leaves it null.
+        /// </summary>
+        private class LoopbackClient : IStartupFilter
+        {
+            public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
+            {
+                app.Use((context, call) =>
+                {
+                    context.Connection.RemoteIpAddress = IPAddress.Loopback;
+                    return call(context);
+                });
+                next(app);
+            };
+        }
+
+        public static string TempFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "qltests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Copies a built program of this repository into a new folder, writes its
+        /// appsettings.json there and starts it on the given port, so that Main itself runs.
+        /// </summary>
+        public static Process StartProgram(string project, string assembly, string appsettings, int port, params string[] args)
+        {
+            string built = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+            string configuration = Path.GetFileName(Path.GetDirectoryName(built)!);
+            string root = Path.GetFullPath(Path.Combine(built, "..", "..", "..", "..", ".."));
+            string source = Path.Combine(root, project, "bin", configuration, "net10.0");
+            string folder = TempFolder();
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(folder, Path.GetRelativePath(source, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                File.Copy(file, target);
+            }
+            File.WriteAllText(Path.Combine(folder, "appsettings.json"), appsettings);
+            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true };
+            start.ArgumentList.Add(assembly + ".dll");
+            start.ArgumentList.Add("--urls");
+            start.ArgumentList.Add("http://127.0.0.1:" + port);
+            foreach (string arg in args) start.ArgumentList.Add(arg);
+            Process process = Process.Start(start)!;
+            process.OutputDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            using var client = new HttpClient();
+            for (int i = 0; i < 300; i++)
+            {
+                try
+                {
+                    client.GetAsync("http://127.0.0.1:" + port + "/").Wait();
+                    return process;
+                }
+                catch (AggregateException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            process.Kill(true);
+            throw new TimeoutException(project + " did not start");
+        }
+
+        /// <summary>
+        /// Asks the program to stop as a service manager does, so that its shutdown path runs.
+        /// </summary>
+        public static void Stop(Process process)
+        {
+            Process.Start("kill", "-TERM " + process.Id).WaitForExit();
+            if (!process.WaitForExit(30000)) process.Kill(true);
+        }
+    }
+
+    /// <summary>
+    /// Replaces the global Serilog logger with one that keeps every event, enriched as Main
+    /// enriches its logger.
+    /// </summary>
+    public sealed class CapturedLog : ILogEventSink, IDisposable
+    {
+        public ConcurrentQueue<LogEvent> Events { get; } = new ConcurrentQueue<LogEvent>();
+
+        public CapturedLog()
+        {
+            Log.Logger = new LoggerConfiguration()
+                .MinimumLevel.Information()
+                .Enrich.FromLogContext()
+                .Enrich.With<QualtricsListener.Helpers.LogLevelMapper>()
+                .WriteTo.Sink(this)
+                .CreateLogger();
+        }
+
+        public void Emit(LogEvent logEvent) => Events.Enqueue(logEvent);
+
+        public IEnumerable<string> Messages => Events.Select(e => e.RenderMessage());
+
+        public void Dispose() => Log.CloseAndFlush();
+    }
+}
