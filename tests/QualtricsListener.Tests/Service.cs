@@ -2,6 +2,8 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
+using Microsoft.Data.Sqlite;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
@@ -49,6 +51,46 @@ namespace QualtricsListener.Tests
                 next(app);
             };
         }
+
+        /// <summary>
+        /// data[0] of a response the service answered with success.
+        /// </summary>
+        public static async Task<JsonElement> Data(Task<HttpResponseMessage> request)
+        {
+            HttpResponseMessage response = await request;
+            response.EnsureSuccessStatusCode();
+            return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("data")[0];
+        }
+
+        /// <summary>
+        /// Reads rows back from the SQLite file that a database stand-in plays.
+        /// </summary>
+        public static List<Dictionary<string, object?>> Rows(string file, string sql)
+        {
+            using var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = file, Pooling = false }.ToString());
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = sql;
+            using var reader = command.ExecuteReader();
+            var rows = new List<Dictionary<string, object?>>();
+            while (reader.Read())
+            {
+                rows.Add(Enumerable.Range(0, reader.FieldCount).ToDictionary(reader.GetName, i => reader.IsDBNull(i) ? null : reader.GetValue(i), StringComparer.OrdinalIgnoreCase));
+            }
+            return rows;
+        }
+
+        public static FormUrlEncodedContent Notification(string completedDate) => new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["CompletedDate"] = completedDate,
+            ["Status"] = "Complete",
+            ["ResponseID"] = "R_1a2b3c4d5e6f7g8",
+            ["SurveyID"] = "SV_0a1b2c3d4e5f6g7",
+            ["BrandID"] = "brand",
+            ["Topic"] = "topic",
+            ["RecipientID"] = "MLRP_1",
+            ["DistributionID"] = "EMD_1"
+        });
 
         public static string TempFolder()
         {
