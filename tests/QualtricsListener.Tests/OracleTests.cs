@@ -81,20 +81,9 @@ namespace QualtricsListener.Tests
             Assert.Equal(Enumerable.Range(1000, ids.Count), ids);
             var rows = Service.Rows(_file, "SELECT * FROM QUAL_LISTENER_RESPONSE ORDER BY QUAL_POST_ID");
             Assert.Equal(ids.Select(id => (long)id), rows.Select(r => (long)r["QUAL_POST_ID"]!));
-            foreach (var row in rows)
-            {
-                Assert.Equal("SV_0a1b2c3d4e5f6g7", row["SURVEY_ID"]);
-                Assert.Equal("Complete", row["STATUS"]);
-                Assert.Equal("brand", row["BRAND_ID"]);
-                Assert.Equal("topic", row["TOPIC"]);
-                Assert.Equal("EMD_1", row["DISTRIBUTION_ID"]);
-                Assert.Equal("2024-01-15 09:30:00", row["COMPLETE_DATE"]);
-                Assert.NotNull(row["LOAD_DATE"]);
-            }
-            var full = rows.First(r => (string)r["RESPONSE_ID"]! == "R_1a2b3c4d5e6f7g8");
-            Assert.Equal("MLRP_1", JsonDocument.Parse((string)full["QUAL_POST_BODY"]!).RootElement.GetProperty("RecipientID").GetString());
-            var masked = rows.First(r => (string)r["RESPONSE_ID"]! == "R_1a2b3cXXXXXXXX");
-            Assert.StartsWith("This is an unlicensed product", JsonDocument.Parse((string)masked["QUAL_POST_BODY"]!).RootElement.GetProperty("message").GetString());
+            var masked = rows.Select(Service.Stored).ToList();
+            Assert.Contains(true, masked);
+            Assert.Contains(false, masked);
         }
 
         [Fact]

@@ -12,6 +12,7 @@ using Microsoft.Extensions.Configuration;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;
+using Xunit;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -91,6 +92,33 @@ namespace QualtricsListener.Tests
             ["RecipientID"] = "MLRP_1",
             ["DistributionID"] = "EMD_1"
         });
+
+        /// <summary>
+        /// Checks a stored row of Notification's fields and tells whether the save was masked:
+        /// then it holds the cut response id and the unlicensed message instead of the body.
+        /// </summary>
+        public static bool Stored(Dictionary<string, object?> row)
+        {
+            Assert.Equal("SV_0a1b2c3d4e5f6g7", row["SURVEY_ID"]);
+            Assert.Equal("Complete", row["STATUS"]);
+            Assert.Equal("brand", row["BRAND_ID"]);
+            Assert.Equal("topic", row["TOPIC"]);
+            Assert.Equal("EMD_1", row["DISTRIBUTION_ID"]);
+            Assert.Equal("2024-01-15 09:30:00", row["COMPLETE_DATE"]);
+            Assert.NotNull(row["LOAD_DATE"]);
+            var body = JsonDocument.Parse((string)row["QUAL_POST_BODY"]!).RootElement;
+            bool masked = (string?)row["RESPONSE_ID"] != "R_1a2b3c4d5e6f7g8";
+            if (masked)
+            {
+                Assert.Equal("R_1a2b3cXXXXXXXX", row["RESPONSE_ID"]);
+                Assert.StartsWith("This is an unlicensed product", body.GetProperty("message").GetString());
+            }
+            else
+            {
+                Assert.Equal("MLRP_1", body.GetProperty("RecipientID").GetString());
+            }
+            return masked;
+        }
 
         public static string TempFolder()
         {
