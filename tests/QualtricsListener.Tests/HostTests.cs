@@ -91,7 +91,7 @@ namespace QualtricsListener.Tests
             Assert.True(problem.TryGetProperty("traceId", out _));
 
             string page = await client.GetStringAsync("/any/page");
-            Assert.Equal(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "001_QualtricsListener", "wwwroot", "index.html")), page);
+            Assert.Equal(File.ReadAllText(Path.Combine(Service.Root, "001_QualtricsListener", "wwwroot", "index.html")), page);
         }
 
         [Fact]

@@ -71,12 +71,7 @@ namespace QualtricsListener.Tests
             var client = service.CreateClient();
             await client.PostAsync("/api/qualtrics/install", null);
 
-            var ids = new List<int>();
-            for (int i = 0; i < 60 && Service.Rows(_file, "SELECT DISTINCT SUBSTR(RESPONSE_ID, 9) FROM QUAL_LISTENER_RESPONSE").Count < 2; i++)
-            {
-                var answer = await Service.Data(client.PostAsync("/api/qualtrics/response", Service.Notification("2024-01-15 14:30:00")));
-                ids.Add(answer.GetProperty("id").GetInt32());
-            }
+            var ids = await Service.SaveUntilBothOutcomes(client, _file);
 
             Assert.Equal(Enumerable.Range(1000, ids.Count), ids);
             var rows = Service.Rows(_file, "SELECT * FROM QUAL_LISTENER_RESPONSE ORDER BY QUAL_POST_ID");

@@ -127,6 +127,26 @@ namespace QualtricsListener.Tests
             return folder;
         }
 
+        /// <summary>
+        /// The repository's root folder, above tests/QualtricsListener.Tests/bin/{configuration}/net10.0.
+        /// </summary>
+        public static string Root => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", ".."));
+
+        /// <summary>
+        /// Posts Notification until the table holds both a masked and an unmasked save (an
+        /// unlicensed save is masked at random, about one in three), and answers the ids given.
+        /// </summary>
+        public static async Task<List<int>> SaveUntilBothOutcomes(HttpClient client, string file)
+        {
+            var ids = new List<int>();
+            for (int i = 0; i < 60 && Rows(file, "SELECT DISTINCT SUBSTR(RESPONSE_ID, 9) FROM QUAL_LISTENER_RESPONSE").Count < 2; i++)
+            {
+                var answer = await Data(client.PostAsync("/api/qualtrics/response", Notification("2024-01-15 14:30:00")));
+                ids.Add(answer.GetProperty("id").GetInt32());
+            }
+            return ids;
+        }
+
         public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -142,10 +162,8 @@ namespace QualtricsListener.Tests
         /// </summary>
         public static Process StartProgram(string project, string assembly, string appsettings, int port, params string[] args)
         {
-            string built = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-            string configuration = Path.GetFileName(Path.GetDirectoryName(built)!);
-            string root = Path.GetFullPath(Path.Combine(built, "..", "..", "..", "..", ".."));
-            string source = Path.Combine(root, project, "bin", configuration, "net10.0");
+            string configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar))!);
+            string source = Path.Combine(Root, project, "bin", configuration, "net10.0");
             string folder = TempFolder();
             foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
             {
