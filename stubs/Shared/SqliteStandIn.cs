@@ -60,7 +60,7 @@ namespace SqliteStandIn
         /// </summary>
         protected abstract void OnOpen();
 
-        public void Run(string sql, params (string Name, object Value)[] parameters)
+        protected void Run(string sql, params (string Name, object Value)[] parameters)
         {
             using SqliteCommand command = base.CreateCommand();
             command.CommandText = sql;
