@@ -88,6 +88,7 @@ namespace SqliteStandIn
 
     /// <summary>
     /// The client's Parameters: Add(name, type) and lookup by name, over the SQLite parameters.
+    /// The type is not kept: SQLite binds each value by its own type.
     /// </summary>
     public class StandInParameters<TType>
     {
