@@ -76,33 +76,32 @@ namespace Serilog.Sinks.Oracle
     {
         private readonly string _connectionString;
         private readonly string _sql;
-        private readonly ColumnOptions _columns;
+        private readonly List<(string Name, OracleDbType Type, Func<LogEvent, object?> Value)> _bound = new();
 
         public OracleSink(string connectionString, string tableName, ColumnOptions columns)
         {
             _connectionString = connectionString;
-            _columns = columns;
-            var names = new List<string>();
-            var values = new List<string>();
+            if (columns.Store.Contains(StandardColumn.TimeStamp))
+                _bound.Add((columns.TimeStamp.ColumnName, OracleDbType.Date, e => e.Timestamp.LocalDateTime));
+            if (columns.Store.Contains(StandardColumn.Message))
+                _bound.Add((columns.Message.ColumnName, OracleDbType.Clob, e => e.RenderMessage()));
+            if (columns.Store.Contains(StandardColumn.Exception))
+                _bound.Add((columns.Exception.ColumnName, OracleDbType.Clob, e => e.Exception?.ToString()));
+            foreach (DataColumn column in columns.AdditionalDataColumns)
+            {
+                string name = column.ColumnName;
+                _bound.Add((name, OracleDbType.Varchar2, e => e.Properties.TryGetValue(name, out LogEventPropertyValue? value)
+                    ? (value is ScalarValue scalar ? scalar.Value?.ToString() : value.ToString())
+                    : null));
+            }
+            var names = _bound.Select(c => c.Name).ToList();
+            var values = names.Select(n => ":" + n).ToList();
             if (columns.Store.Contains(StandardColumn.Id))
             {
-                names.Add(columns.Id.ColumnName);
-                values.Add(columns.Id.ColumnName + ".NEXTVAL");
-            }
-            foreach (string column in BoundColumns())
-            {
-                names.Add(column);
-                values.Add(":" + column);
+                names.Insert(0, columns.Id.ColumnName);
+                values.Insert(0, columns.Id.ColumnName + ".NEXTVAL");
             }
             _sql = "INSERT INTO " + tableName + " (" + string.Join(", ", names) + ") VALUES (" + string.Join(", ", values) + ")";
-        }
-
-        private IEnumerable<string> BoundColumns()
-        {
-            if (_columns.Store.Contains(StandardColumn.TimeStamp)) yield return _columns.TimeStamp.ColumnName;
-            if (_columns.Store.Contains(StandardColumn.Message)) yield return _columns.Message.ColumnName;
-            if (_columns.Store.Contains(StandardColumn.Exception)) yield return _columns.Exception.ColumnName;
-            foreach (DataColumn column in _columns.AdditionalDataColumns) yield return column.ColumnName;
         }
 
         public void Emit(LogEvent logEvent)
@@ -124,17 +123,9 @@ namespace Serilog.Sinks.Oracle
                         command.CommandType = CommandType.Text;
                         command.BindByName = true;
                         command.Connection = conn;
-                        if (_columns.Store.Contains(StandardColumn.TimeStamp))
-                            command.Parameters.Add(_columns.TimeStamp.ColumnName, OracleDbType.Date).Value = logEvent.Timestamp.LocalDateTime;
-                        if (_columns.Store.Contains(StandardColumn.Message))
-                            command.Parameters.Add(_columns.Message.ColumnName, OracleDbType.Clob).Value = logEvent.RenderMessage();
-                        if (_columns.Store.Contains(StandardColumn.Exception))
-                            command.Parameters.Add(_columns.Exception.ColumnName, OracleDbType.Clob).Value = (object?)logEvent.Exception?.ToString() ?? DBNull.Value;
-                        foreach (DataColumn column in _columns.AdditionalDataColumns)
+                        foreach (var column in _bound)
                         {
-                            logEvent.Properties.TryGetValue(column.ColumnName, out LogEventPropertyValue? value);
-                            object? text = value is ScalarValue scalar ? scalar.Value : value?.ToString();
-                            command.Parameters.Add(column.ColumnName, OracleDbType.Varchar2).Value = text?.ToString() ?? (object)DBNull.Value;
+                            command.Parameters.Add(column.Name, column.Type).Value = column.Value(logEvent) ?? DBNull.Value;
                         }
                         command.ExecuteNonQuery();
                     }

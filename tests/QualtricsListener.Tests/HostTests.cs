@@ -37,10 +37,8 @@ namespace QualtricsListener.Tests
                 ["Status"] = "Complete"
             });
 
-            var response = await service.CreateClient().PostAsync("/api/qualtrics/response", form);
+            var data = await Service.Data(service.CreateClient().PostAsync("/api/qualtrics/response", form));
 
-            response.EnsureSuccessStatusCode();
-            var data = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("data")[0];
             Assert.Equal("SV_test", data.GetProperty("surveyID").GetString());
             Assert.Equal("R_test", data.GetProperty("responseID").GetString());
         }
