@@ -31,6 +31,8 @@ namespace QualtricsListener.Tests
             }
             Assert.Contains("QUAL_LISTENER_RESPONSE", elements["QUAL_LISTENER_RESPONSE"].GetProperty("error").GetString());
             Assert.Contains("LOGUSAGE", elements["LOGUSAGE"].GetProperty("error").GetString());
+            Assert.Empty(elements["QUAL_POST_ID"].GetProperty("error").GetString()!);
+            Assert.Empty(elements["HITID"].GetProperty("error").GetString()!);
         }
 
         [Fact]

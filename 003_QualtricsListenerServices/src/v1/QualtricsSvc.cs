@@ -544,8 +544,6 @@ namespace QualtricsListener.Services.v1
                 DatabaseElement e2 = new DatabaseElement();
                 e2.name = "QUAL_LISTENER_RESPONSE";
                 e2.objectType = "Table";
-                // message is shared across checks and is written only when a check throws. An
-                // element's error can therefore show text from an earlier failed check.
                 e2.isValid = CheckDatabase(e2.name, ref message);
                 e2.error = message;
                 elements.Add(e2);
@@ -607,6 +605,7 @@ namespace QualtricsListener.Services.v1
             // name of method
             string name = new StackTrace().GetFrame(0).GetMethod().Name;
             string connection = _config.GetConnectionString(DBConn1);
+            err = string.Empty;
             // check that all tables, fields, etc exist
             string sql = string.Empty;
             int expected = -1;
