@@ -19,9 +19,7 @@ namespace QualtricsListener.Tests
             var client = service.CreateClient();
             await client.PostAsync("/api/qualtrics/install", null);
             await Service.SaveUntilBothOutcomes(client, _file);
-            var rows = Service.Rows(_file, "SELECT * FROM QUAL_LISTENER_RESPONSE");
-            Assert.All(rows, row => Assert.NotNull(row["RESPONSE_JSON_DATE"]));
-            return rows;
+            return Service.Rows(_file, "SELECT * FROM QUAL_LISTENER_RESPONSE");
         }
 
         [Fact]
@@ -38,6 +36,7 @@ namespace QualtricsListener.Tests
 
                 string held = File.ReadAllText(Path.Combine(folder, "SV_0a1b2c3d4e5f6g7", "R_1a2b3c4d5e6f7g8.json"));
                 Assert.Contains(rows, row => !Service.Stored(row) && (string?)row["RESPONSE_JSON"] == held);
+                Assert.All(rows, row => Assert.NotNull(row["RESPONSE_JSON_DATE"]));
             }
             finally
             {
@@ -46,7 +45,7 @@ namespace QualtricsListener.Tests
         }
 
         [Fact]
-        public async Task MaskedSavesStoreTheUnlicensedMessageWithoutAskingTheApi()
+        public async Task MaskedSavesStoreTheUnlicensedMessageWithoutAskingTheApiAndFailedCallsStoreNothing()
         {
             using var service = Fetching("http://127.0.0.1:" + Service.FreePort(), "token");
 
@@ -54,7 +53,9 @@ namespace QualtricsListener.Tests
 
             foreach (var row in rows)
             {
-                if (Service.Stored(row))
+                bool masked = Service.Stored(row);
+                Assert.Equal(masked, row["RESPONSE_JSON_DATE"] != null);
+                if (masked)
                     Assert.StartsWith("This is an unlicensed product", JsonDocument.Parse((string)row["RESPONSE_JSON"]!).RootElement.GetProperty("message").GetString());
                 else
                     Assert.Null(row["RESPONSE_JSON"]);

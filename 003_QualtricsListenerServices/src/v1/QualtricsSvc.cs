@@ -122,7 +122,7 @@ namespace QualtricsListener.Services.v1
                 // A masked response skips the HTTP call completely.
                 if (SaveResponse == true)
                 {
-                    GetRequest("Qualtrics JSON", p_ReportPath, ref returnJSON, ref p_Msg);
+                    return GetRequest("Qualtrics JSON", p_ReportPath, ref returnJSON, ref p_Msg);
                 }
                 else
                 {
