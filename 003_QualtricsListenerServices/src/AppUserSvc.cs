@@ -24,7 +24,7 @@ namespace QualtricsListener.Services
         /// is read from the p_UserID output parameter, and Locked is set only when the procedure's
         /// error message contains "user is locked", compared without regard to case.
         /// </summary>
-        public Task<AuthorizationModel> AuthorizeUser(string authuserid, int applicationid)
+        public async Task<AuthorizationModel> AuthorizeUser(string authuserid, int applicationid)
         {
             int UserID = 0;
             AuthorizationModel authmodel = new AuthorizationModel();
@@ -39,28 +39,27 @@ namespace QualtricsListener.Services
             string spname = "ELDATO_APP_UTIL.AuthorizeAppUser";
             Task execproc = _db.ExecuteProcedure(spname, myParms);
 
-            // The output value is read right after the call, without awaiting the returned task,
-            // so it holds whatever the procedure has written by that point.
+            // Waits for the call to finish without throwing, so the output holds what the
+            // procedure wrote and a failure stays on execproc for the locked check below.
+            await execproc.ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
             UserID = myParms.Get<int>("p_UserID");
 
             //Assemble model, mostly to pass properties to controller
             authmodel.AuthUserID = authuserid;
             authmodel.AppID = applicationid;
             authmodel.AppUserID = UserID;
-            // Exception is set only on a task that has already faulted, so the locked check sees
-            // an error only if the call has failed by the time this line runs.
             if(execproc.Exception != null && (execproc.Exception.Message.ToLower().Contains("user is locked")))
             {
                 authmodel.Locked = true;
             }
-            return Task.FromResult(authmodel);
+            return authmodel;
         }
 
         /// <summary>
         /// Returns the p_LockInd output for this user, with p_MaxFail passed as the failure limit.
-        /// The call is not awaited before the output is read.
+        /// The call is awaited before the output is read.
         /// </summary>
-        public Task<int> LockUserIfRequired(string authuserid, int maxfailures)
+        public async Task<int> LockUserIfRequired(string authuserid, int maxfailures)
         {
             int Output = 0;
             DynamicParameters myParms = new DynamicParameters();
@@ -70,9 +69,9 @@ namespace QualtricsListener.Services
             myParms.Add("p_LockInd", Output, dbType: DbType.Int32, direction: ParameterDirection.Output);
 
             string spname = "ELDATO_APP_UTIL.LockUserIfRequired";
-            _db.ExecuteProcedure(spname, myParms); 
+            await _db.ExecuteProcedure(spname, myParms); 
 
-            return Task.FromResult(myParms.Get<int>("p_LockInd"));
+            return myParms.Get<int>("p_LockInd");
         }
 
         /// <summary>

@@ -1,5 +1,8 @@
+using System.Data;
 using System.Globalization;
+using System.Reflection;
 using System.Security.Claims;
+using Dapper;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.DependencyInjection;
@@ -13,6 +16,40 @@ namespace QualtricsListener.Tests
 {
     public class HelperTests
     {
+        /// <summary>
+        /// A database whose procedures finish later, as a server's do: after a pause each sets the
+        /// outputs given, or fails with the error given.
+        /// </summary>
+        public class LateProcedures : DispatchProxy
+        {
+            public Dictionary<string, int> Outputs { get; } = new Dictionary<string, int>();
+            public string? Error { get; set; }
+
+            protected override object? Invoke(MethodInfo? method, object?[]? args) => Finish((DynamicParameters)args![1]!);
+
+            private async Task Finish(DynamicParameters parameters)
+            {
+                await Task.Delay(100);
+                if (Error != null) throw new DataException(Error);
+                foreach (var output in Outputs) parameters.Add(output.Key, output.Value, DbType.Int32, ParameterDirection.Output);
+            }
+        }
+
+        [Fact]
+        public async Task AppUserCallsReadTheProcedureOnlyOnceItHasFinished()
+        {
+            IDBAccess db = DispatchProxy.Create<IDBAccess, LateProcedures>();
+            var procedures = (LateProcedures)db;
+            procedures.Outputs["p_UserID"] = 7;
+            procedures.Outputs["p_LockInd"] = 1;
+
+            Assert.Equal(7, (await new AppUserSvc(db).AuthorizeUser("someone", 3)).AppUserID);
+            Assert.Equal(1, await new AppUserSvc(db).LockUserIfRequired("someone", 5));
+
+            procedures.Error = "ORA-20001: User is locked";
+            Assert.True((await new AppUserSvc(db).AuthorizeUser("someone", 3)).Locked);
+        }
+
         [Fact]
         public async Task InputRulesAcceptAndRejectAsTheySay()
         {
