@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using System.Globalization;
 using Microsoft.AspNetCore.Mvc.ModelBinding.Validation;
 
 namespace QualtricsListener.Models
@@ -24,10 +25,9 @@ namespace QualtricsListener.Models
                 DateTime result;
                 if (value != null)
                 {
-                    // TryParse follows the current culture and accepts any recognised date form,
-                    // not only mm/dd/yyyy; the message names the expected format but the check is
-                    // looser.
-                    if (!DateTime.TryParse(value.ToString(), out result))
+                    // Only month/day/year passes (one or two digits for month and day), read the
+                    // same way under any culture.
+                    if (!DateTime.TryParseExact(value.ToString(), "M/d/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out result))
                     {
                         message = $"Invalid: mm/dd/yyyy";
                         is_success = false;
