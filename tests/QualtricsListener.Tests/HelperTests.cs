@@ -42,12 +42,13 @@ namespace QualtricsListener.Tests
             var procedures = (LateProcedures)db;
             procedures.Outputs["p_UserID"] = 7;
             procedures.Outputs["p_LockInd"] = 1;
+            var users = new AppUserSvc(db);
 
-            Assert.Equal(7, (await new AppUserSvc(db).AuthorizeUser("someone", 3)).AppUserID);
-            Assert.Equal(1, await new AppUserSvc(db).LockUserIfRequired("someone", 5));
+            Assert.Equal(7, (await users.AuthorizeUser("someone", 3)).AppUserID);
+            Assert.Equal(1, await users.LockUserIfRequired("someone", 5));
 
             procedures.Error = "ORA-20001: User is locked";
-            Assert.True((await new AppUserSvc(db).AuthorizeUser("someone", 3)).Locked);
+            Assert.True((await users.AuthorizeUser("someone", 3)).Locked);
         }
 
         [Fact]
