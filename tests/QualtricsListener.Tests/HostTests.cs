@@ -18,7 +18,7 @@ namespace QualtricsListener.Tests
             {
                 AppSettings = new { ApplicationName = "Test", DatabasePlatform = "Oracle", LogMethod = "file", LogDirectory = logs, LicenseKey = "TEST" }
             });
-            var process = Service.StartProgram("001_QualtricsListener", "QualtricsListener", settings, Service.FreePort());
+            var process = Service.StartProgram("QualtricsListener", "QualtricsListener", settings, Service.FreePort());
             Service.Stop(process);
 
             string log = File.ReadAllText(Directory.GetFiles(logs, "QIntegrate_*.log").Single());
@@ -88,7 +88,7 @@ namespace QualtricsListener.Tests
             Assert.True(problem.TryGetProperty("traceId", out _));
 
             string page = await client.GetStringAsync("/any/page");
-            Assert.Equal(File.ReadAllText(Path.Combine(Service.Root, "001_QualtricsListener", "wwwroot", "index.html")), page);
+            Assert.Equal(File.ReadAllText(Path.Combine(Service.Root, "QualtricsListener", "wwwroot", "index.html")), page);
         }
 
         [Fact]

@@ -110,7 +110,7 @@ namespace QualtricsListener.Tests
                 ConnectionStrings = new { DBConn1 = "Data Source=" + _file + ";User Id=QUALTRICS" }
             });
             int port = Service.FreePort();
-            var process = Service.StartProgram("001_QualtricsListener", "QualtricsListener", settings, port);
+            var process = Service.StartProgram("QualtricsListener", "QualtricsListener", settings, port);
             using (var client = new HttpClient())
             {
                 var request = new HttpRequestMessage(HttpMethod.Post, "http://127.0.0.1:" + port + "/api/qualtrics/response") { Content = Service.Notification("not a date") };
